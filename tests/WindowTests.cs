@@ -14,7 +14,12 @@ public abstract class LauncherTest : IDisposable
     protected readonly string Root = Path.Combine(Path.GetTempPath(), "ros-test-" + Guid.NewGuid().ToString("N"));
     protected static readonly string Built = AppDomain.CurrentDomain.BaseDirectory;
 
-    protected LauncherTest() { Directory.CreateDirectory(Root); ROS.Dir = Root; }
+    protected LauncherTest()
+    {
+        Directory.CreateDirectory(Root); ROS.Dir = Root;
+        ROS.TwitchChannel = ROS.TwitchDisplay = ROS.TikTok = ""; ROS.Mode = "STREAM";
+        ROS.CloseOnPlay = ROS.TwitchSignedIn = ROS.TwitchNeedsSignIn = false;
+    }
 
     /// <summary>Copies the launcher into dir and starts it there under Mono.</summary>
     protected Process Launcher(string dir, string args)
@@ -67,7 +72,6 @@ public class WindowTests : LauncherTest
     [Fact]
     public void ModeCardClickPicksTheModeAndLauncherIniKeepsIt()
     {
-        ROS.Mode = "STREAM";
         using (var w = new LauncherWindow())
             Click(w.Controls.OfType<ModeCard>().ElementAt(1));
         Assert.Equal("LIVE", ROS.Mode);
