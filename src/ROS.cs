@@ -28,6 +28,8 @@ static class ROS
     public static string TikTok = "";
     public static string ClientId = "";          // the Twitch app's Client ID; blank = the built-in one
     public const string BuiltInClientId = "YOUR_TWITCH_CLIENT_ID";
+    public static string TwitchAuth = "";        // twitch_auth=, by default Twitch's sign-in server
+    public static string TwitchApi = "";         // twitch_api=, by default Twitch's API server
     public static string Mode = "STREAM";        // STREAM, LIVE or PRACTICE
     public static string StatusText = "Ready.";
     public static Color StatusColour = Theme.Cream;
@@ -149,6 +151,8 @@ static class ROS
         TikTok        = CleanHandle(Get("tiktok", ""));
         ClientId      = Get("twitch_client_id", "").Trim();
         if (ClientId.Length == 0) ClientId = BuiltInClientId;
+        TwitchAuth    = Get("twitch_auth", "https://id.twitch.tv").TrimEnd('/');
+        TwitchApi     = Get("twitch_api", "https://api.twitch.tv").TrimEnd('/');
         string m      = Get("mode", "STREAM").ToUpperInvariant();
         Mode          = (m == "LIVE" || m == "PRACTICE") ? m : "STREAM";
         CloseOnPlay   = Get("close_on_play", "0") == "1";
@@ -318,14 +322,14 @@ static class ROS
 
     public static TwitchResult StartDevice()
     {
-        return Http("POST", "https://id.twitch.tv/oauth2/device",
+        return Http("POST", TwitchAuth + "/oauth2/device",
                     "client_id=" + U(ClientId) + "&scopes=" + U(Scopes), null);
     }
 
     /// <summary>One poll of the device flow. Null = still waiting (or no answer); otherwise a result.</summary>
     public static TwitchResult PollDevice(string deviceCode)
     {
-        TwitchResult r = Http("POST", "https://id.twitch.tv/oauth2/token",
+        TwitchResult r = Http("POST", TwitchAuth + "/oauth2/token",
                               "client_id=" + U(ClientId) + "&scopes=" + U(Scopes) + "&device_code=" + U(deviceCode)
                               + "&grant_type=" + U("urn:ietf:params:oauth:grant-type:device_code"), null);
         // A network failure counts as still waiting, so one dropped poll doesn't end the sign-in.
@@ -342,7 +346,7 @@ static class ROS
     public static bool FinishSignIn(Dictionary<string, object> token)
     {
         string access = S(token, "access_token");
-        TwitchResult u = Http("GET", "https://api.twitch.tv/helix/users", null, "Bearer " + access);
+        TwitchResult u = Http("GET", TwitchApi + "/helix/users", null, "Bearer " + access);
         // A failed or non-JSON answer gives an empty Json, so a missing "data" falls through to
         // the failure below.
         System.Collections.IList data = u.Json.ContainsKey("data") ? u.Json["data"] as System.Collections.IList : null;
@@ -382,14 +386,14 @@ static class ROS
         Dictionary<string, object> s = LoadSession();
         if (s == null) { if (Win != null) Win.Changed(); return; }
         TwitchDisplay = S(s, "display_name");
-        TwitchResult v = Http("GET", "https://id.twitch.tv/oauth2/validate", null, "OAuth " + S(s, "access_token"));
+        TwitchResult v = Http("GET", TwitchAuth + "/oauth2/validate", null, "OAuth " + S(s, "access_token"));
         // Offline counts as signed in so the launcher still works without a connection; the next
         // start checks again.
         if (v.Status == 200) { TwitchSignedIn = true; }
         else if (v.Error != null) { TwitchSignedIn = true; }   // can't reach Twitch right now; assume still good
         else if (ClientId.Length > 0 && S(s, "refresh_token").Length > 0)
         {
-            TwitchResult r = Http("POST", "https://id.twitch.tv/oauth2/token",
+            TwitchResult r = Http("POST", TwitchAuth + "/oauth2/token",
                                   "client_id=" + U(ClientId) + "&grant_type=refresh_token&refresh_token=" + U(S(s, "refresh_token")), null);
             if (r.Status == 200)
             {
@@ -415,7 +419,7 @@ static class ROS
             string tok = S(s, "access_token");
             // Revoking runs in the background so signing out never waits on the network; the local
             // session goes away either way.
-            new Thread(delegate () { Http("POST", "https://id.twitch.tv/oauth2/revoke", "client_id=" + U(ClientId) + "&token=" + U(tok), null); }) { IsBackground = true }.Start();
+            new Thread(delegate () { Http("POST", TwitchAuth + "/oauth2/revoke", "client_id=" + U(ClientId) + "&token=" + U(tok), null); }) { IsBackground = true }.Start();
         }
         try { File.Delete(SessionPath); } catch { }
         TwitchSignedIn = false; TwitchNeedsSignIn = false; TwitchDisplay = ""; TwitchChannel = "";

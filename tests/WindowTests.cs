@@ -2,6 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -17,6 +21,8 @@ public abstract class LauncherTest : IDisposable
     protected LauncherTest()
     {
         Directory.CreateDirectory(Root); ROS.Dir = Root;
+        // LocalApplicationData, where the Twitch session and the launcher's home live, under Mono.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         ROS.TwitchChannel = ROS.TwitchDisplay = ROS.TikTok = ""; ROS.Mode = "STREAM";
         ROS.CloseOnPlay = ROS.TwitchSignedIn = ROS.TwitchNeedsSignIn = false;
     }
@@ -28,8 +34,20 @@ public abstract class LauncherTest : IDisposable
         File.Copy(Path.Combine(Built, "ROS Launcher.exe"), Path.Combine(dir, "ROS Launcher.exe"), true);
         var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "ROS Launcher.exe") + "\" " + args) { UseShellExecute = false, WorkingDirectory = dir };
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-        psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Root, "data");
         return Process.Start(psi);
+    }
+
+    private readonly List<Process> servers = new List<Process>();
+
+    /// <summary>Starts one of stubs/ in python3 on a free port of 127.0.0.1 and waits until it answers.</summary>
+    protected int Serve(string script, string args)
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        servers.Add(Process.Start(new ProcessStartInfo("python3", script + " " + args.Replace("PORT", port.ToString())) { UseShellExecute = false, WorkingDirectory = Built }));
+        for (int i = 0; i < 100; i++, Thread.Sleep(100))
+            try { using (new TcpClient("127.0.0.1", port)) return port; } catch (SocketException) { }
+        throw new TimeoutException(script);
     }
 
     protected static int Exit(Process p) { Assert.True(p.WaitForExit(60000)); return p.ExitCode; }
@@ -38,8 +56,9 @@ public abstract class LauncherTest : IDisposable
 
     protected static void Call(string method) { typeof(ROS).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); }
 
-    public virtual void Dispose()
+    public void Dispose()
     {
+        foreach (Process p in servers) p.Kill();
         // Ends every process started from this test's folder: the game stand-in and launchers.
         foreach (string pid in Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(n => n.All(char.IsDigit)))
             try { if (File.ReadAllText("/proc/" + pid + "/cmdline").Contains(Root)) Process.GetProcessById(int.Parse(pid)).Kill(); } catch { }
