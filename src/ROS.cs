@@ -600,7 +600,7 @@ static class ROS
             foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
             {
                 string relPath = Path.GetFullPath(file).Substring(root.Length);
-                string top = relPath.Split('\\')[0];
+                string top = relPath.Split('\\', '/')[0];
                 string dest = Path.Combine(Dir, relPath);
                 // Kept top-level names are only skipped when already present, so a fresh folder
                 // still gets them.
