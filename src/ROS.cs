@@ -697,7 +697,7 @@ static class ROS
     {
         try
         {
-            return string.Equals(Path.GetFullPath(a).TrimEnd('\\'), Path.GetFullPath(b).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+            return string.Equals(Path.GetFullPath(a).TrimEnd('\\', '/'), Path.GetFullPath(b).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
     }
@@ -707,7 +707,7 @@ static class ROS
     {
         try
         {
-            string me = Process.GetCurrentProcess().MainModule.FileName;
+            string me = typeof(ROS).Assembly.Location;
             Directory.CreateDirectory(InstallHome);
             string target = Path.Combine(InstallHome, "ROS Launcher.exe");
             string have = File.Exists(target) ? FileVersionInfo.GetVersionInfo(target).FileVersion : null;
@@ -793,7 +793,7 @@ static class ROS
     /// </summary>
     static bool SelfUpdate(string[] args, bool noRestart)
     {
-        string mine = Process.GetCurrentProcess().MainModule.FileName;
+        string mine = typeof(ROS).Assembly.Location;
         string oldPath = Path.Combine(Dir, "ROS Launcher.old.exe");
         string newPath = Path.Combine(Dir, "ROS Launcher.new.exe");
         // The previous swap leaves the old EXE behind; it can only be deleted now, once that
