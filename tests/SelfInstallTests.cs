@@ -5,8 +5,6 @@ using Xunit;
 
 public class SelfInstallTests : LauncherTest
 {
-    private string Server() { Directory.CreateDirectory(Path.Combine(Root, "server")); return "http://127.0.0.1:" + Serve("-m http.server", "PORT --bind 127.0.0.1 --directory \"" + Path.Combine(Root, "server") + "\""); }
-
     /// <summary>Waits for the launcher in dir to open its window, which it logs.</summary>
     private static void Opened(string dir)
     {
@@ -20,7 +18,7 @@ public class SelfInstallTests : LauncherTest
     [Fact]
     public void FirstStartWithAServerInstallsItselfIntoItsHomeAndOpensThere()
     {
-        string url = Server(), home = Path.Combine(Root, "data", "Sparkwheel Studio", "ROS", "game") + "/";
+        string url = UpdateServer(Path.Combine(Root, "server")), home = Path.Combine(Root, "data", "Sparkwheel Studio", "ROS", "game") + "/";
         Assert.Equal(0, Exit(Launcher(Path.Combine(Root, "download"), "--server " + url)));
         Assert.Equal(Bytes(Built, "ROS Launcher.exe"), Bytes(home, "ROS Launcher.exe"));
         Assert.Equal("server=" + url + "\r\n", File.ReadAllText(Path.Combine(home, "launcher.ini")));
@@ -28,16 +26,12 @@ public class SelfInstallTests : LauncherTest
         Assert.False(File.Exists(Path.Combine(Root, "download", "ros_launcher.log")));
     }
 
-    private void PublishLauncher(string version, string exe)
-    {
-        var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", "release.py \"" + Path.Combine(Root, "server") + "\" " + version + " --launcher \"" + exe + "\"") { UseShellExecute = false, WorkingDirectory = Built });
-        Assert.Equal(0, Exit(p));
-    }
+    private void PublishLauncher(string version, string exe) { Release("\"" + Path.Combine(Root, "server") + "\" " + version + " --launcher \"" + exe + "\""); }
 
     [Fact]
     public void SelfUpdateSwapsInANewerLauncherAndStartsItAndLeavesAnEqualOne()
     {
-        string url = Server(), game = Path.Combine(Root, "game") + "/", newer = Path.Combine(Built, "newer", "ROS Launcher.exe");
+        string url = UpdateServer(Path.Combine(Root, "server")), game = Path.Combine(Root, "game") + "/", newer = Path.Combine(Built, "newer", "ROS Launcher.exe");
         PublishLauncher("3.5", newer);
         Exit(Launcher(game, "--update-now --noinstall --server " + url));
         Assert.Equal(Bytes(Built, "ROS Launcher.exe"), Bytes(game, "ROS Launcher.exe"));

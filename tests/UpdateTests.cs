@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Threading;
@@ -41,15 +40,14 @@ public class UpdateTests : LauncherTest
     {
         string game = Path.Combine(Root, "v" + version);
         for (int i = 0; i < files.Length; i += 2) Write(Path.Combine(game, files[i]), files[i + 1]);
-        var p = Process.Start(new ProcessStartInfo("python3", "release.py \"" + server + "\" " + version + " \"" + game + "\"") { UseShellExecute = false, WorkingDirectory = Built });
-        Assert.Equal(0, Exit(p));
+        Release("\"" + server + "\" " + version + " \"" + game + "\"");
     }
 
     [Fact]
     public void UpdateNowInstallsFromTheServerReplacesDeletesAndRefusesABadBlob()
     {
         string server = Path.Combine(Root, "server"), game = Path.Combine(Root, "game");
-        string url = "http://127.0.0.1:" + Serve("-m http.server", "PORT --bind 127.0.0.1 --directory \"" + server + "\"");
+        string url = UpdateServer(server);
         string updateNow = "--update-now --noinstall --server " + url;
         Publish(server, "1.0", "ROS_Proto.exe", "game", "Data/level.txt", "L1", "old.txt", "old");
         Assert.Equal(0, Exit(Launcher(game, updateNow)));
