@@ -95,7 +95,10 @@ sealed class PlayButton : PaintedControl
     }
 }
 
-/// <summary>An ACCOUNTS card, Twitch or TikTok, with its two buttons; Sync reads its state from ROS.</summary>
+/// <summary>
+/// An ACCOUNTS card, Twitch or TikTok, with its two buttons; Sync reads its state from ROS, and the
+/// window's Changed repaints it.
+/// </summary>
 sealed class AccountCard : PaintedControl
 {
     private readonly bool twitch;
@@ -136,7 +139,6 @@ sealed class AccountCard : PaintedControl
             state = ROS.TikFinityUp ? "TikFinity is running" : "TikFinity isn't running";
             stateColour = ROS.TikFinityUp ? Theme.Good : Theme.Warn;
         }
-        Invalidate();
     }
 
     protected override void Draw(Graphics g, Rectangle r)
