@@ -71,9 +71,12 @@ public abstract class LauncherTest : IDisposable
     public void Dispose()
     {
         foreach (Process p in servers) p.Kill();
-        // Ends every process started from this test's folder: the game stand-in and launchers.
+        // Ends every process started from this test's folder, the game stand-in and launchers, and
+        // waits until they are reaped: until then GetProcessesByName still finds the game.
+        var ended = new List<string>();
         foreach (string pid in Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(n => n.All(char.IsDigit)))
-            try { if (File.ReadAllText("/proc/" + pid + "/cmdline").Contains(Root)) Process.GetProcessById(int.Parse(pid)).Kill(); } catch { }
+            try { if (File.ReadAllText("/proc/" + pid + "/cmdline").Contains(Root)) { Process.GetProcessById(int.Parse(pid)).Kill(); ended.Add(pid); } } catch { }
+        for (int i = 0; i < 100 && ended.Any(pid => Directory.Exists("/proc/" + pid)); i++) Thread.Sleep(50);
         try { Directory.Delete(Root, true); } catch { }
     }
 }
