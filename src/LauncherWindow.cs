@@ -21,7 +21,7 @@ internal sealed class LauncherWindow : Form
     private readonly List<Control> live = new List<Control>();
     private readonly AccountCard twitchCard;
     private readonly AccountCard tiktokCard;
-    private readonly ContextMenuStrip settings = new ContextMenuStrip();
+    private readonly ContextMenuStrip settings = new ContextMenuStrip { Font = new Font("Segoe UI", 10f) };
 
     [DllImport("user32.dll")] private static extern bool ReleaseCapture();
     [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr h, int msg, int w, int l);
@@ -189,7 +189,7 @@ internal sealed class LauncherWindow : Form
         var cancel = Btn(f, "Cancel", Theme.Line, 334, 116, 88); cancel.DialogResult = DialogResult.Cancel; f.CancelButton = cancel;
         // Returns null on Cancel, so callers can tell "cancelled" apart from an empty entry that
         // clears the value.
-        return f.ShowDialog(this) == DialogResult.OK ? box.Text : null;
+        using (f) return f.ShowDialog(this) == DialogResult.OK ? box.Text : null;
     }
 
     private void AskChannel()
@@ -278,7 +278,7 @@ internal sealed class LauncherWindow : Form
         poller.Start();
         // ShowDialog blocks until sign-in succeeds or the user cancels. Only then is the poller
         // told to stop.
-        f.ShowDialog(this); stop = true;
+        f.ShowDialog(this); stop = true; f.Dispose();
         Changed();
     }
 
@@ -290,7 +290,7 @@ internal sealed class LauncherWindow : Form
         settings.Items.Clear();
         settings.Renderer = new ToolStripProfessionalRenderer(new DarkColours());
         settings.BackColor = Theme.Panel; settings.ForeColor = Theme.Cream;
-        settings.Font = new Font("Segoe UI", 10f); settings.ShowImageMargin = false; settings.ShowCheckMargin = true;
+        settings.ShowImageMargin = false; settings.ShowCheckMargin = true;
         var close = new ToolStripMenuItem("Close the launcher when the game starts") { Checked = ROS.CloseOnPlay, ForeColor = Theme.Cream };
         close.Click += (s, e) => { ROS.CloseOnPlay = !ROS.CloseOnPlay; ROS.SaveIni(); };
         settings.Items.Add(close);
