@@ -60,7 +60,7 @@ internal sealed class LauncherWindow : Form
         tiktokCard.Second.Click += (s, e) => AskTikTok();
         Add(new TextLine(() => "TikTok chat comes in through TikFinity (settings menu has the link).") { Pt = 8.5f }, 562, 592, 510, 20);
 
-        Add(new TextLine(() => "Launcher 3.5    " + ROS.BuildLine()) { Pt = 8.5f, Under = Theme.Night }, 28, 658, 300, 22);
+        Add(new TextLine(() => "Launcher " + ROS.Version + "    " + ROS.BuildLine()) { Pt = 8.5f, Under = Theme.Night }, 28, 658, 300, 22);
         var checkAll = new SmallButton { Text = "CHECK FOR UPDATES", Fill = Theme.Line }; checkAll.Cursor = Cursors.Hand;
         checkAll.Click += (s, e) => ROS.CheckAllClicked();
         Add(checkAll, 330, 654, 168, 30);

@@ -275,7 +275,7 @@ static class ROS
     public static void Open(string what) { try { Process.Start(new ProcessStartInfo(what) { UseShellExecute = true }); } catch { } }
 
     // --- Twitch sign-in (device code flow; no secret anywhere) ----------------------------
-    static readonly JavaScriptSerializer Js = new JavaScriptSerializer { MaxJsonLength = 2147483647 };
+    static readonly JavaScriptSerializer Js = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
     public class TwitchResult { public int Status; public Dictionary<string, object> Json; public string Error; }
 
