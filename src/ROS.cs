@@ -749,10 +749,10 @@ static class ROS
             // a web-installed copy remembers the server it came from
             if (ServerArg.Length > 0)
             {
-                string rest = Path.Combine(InstallHome, "launcher.ini");
+                string ini = Path.Combine(InstallHome, "launcher.ini");
                 // Written only when missing, so an existing launcher.ini with the user's settings
                 // is never overwritten.
-                if (!File.Exists(rest)) File.WriteAllText(rest, "server=" + ServerArg + "\r\n");
+                if (!File.Exists(ini)) File.WriteAllText(ini, "server=" + ServerArg + "\r\n");
             }
             Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Rockets on Stream.lnk"), target);
             Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Rockets on Stream.lnk"), target);
@@ -804,12 +804,12 @@ static class ROS
             var ch = Js.Deserialize<Dictionary<string, object>>(GetText(Server + "/channels/launcher.json"));
             Version have = typeof(ROS).Assembly.GetName().Version;
             string sha = (ch["sha256"] as string ?? "").ToLowerInvariant();
-            Version mineMeans;
+            Version offered;
             // Only a strictly newer version with a full 64-character SHA-256 triggers a swap, so a
             // local build numbered above the channel is never replaced.
-            if (!System.Version.TryParse(ch["version"] as string ?? "", out mineMeans) || mineMeans <= have || sha.Length != 64)
+            if (!System.Version.TryParse(ch["version"] as string ?? "", out offered) || offered <= have || sha.Length != 64)
                 return false;   // this one is the newer (or a custom build of its own)
-            Log("launcher update: " + have + " -> " + mineMeans);
+            Log("launcher update: " + have + " -> " + offered);
             long done = 0, total = Convert.ToInt64(ch["size"]);
             Download(Server + "/blobs/" + sha, newPath, sha, ref done, total);
             // A running EXE can be renamed but not overwritten, so the old one moves aside first;
@@ -818,7 +818,7 @@ static class ROS
             File.Move(mine, oldPath);               // a running EXE can be renamed, not overwritten
             try { File.Move(newPath, mine); }
             catch { File.Move(oldPath, mine); throw; }
-            Log("launcher update: " + mineMeans + " installed");
+            Log("launcher update: " + offered + " installed");
             // A headless run keeps going in this same process after the swap; the new EXE only
             // takes effect on the next start.
             if (noRestart) return false;            // headless caller
