@@ -167,10 +167,9 @@ internal sealed class LauncherWindow : Form
 
     private Form Dialog(string title, int h)
     {
-        var f = new Form { Text = title, Icon = Icon, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false,
+        return new Form { Text = title, Icon = Icon, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false,
             MinimizeBox = false, ShowInTaskbar = false, StartPosition = FormStartPosition.CenterParent,
             ClientSize = new Size(440, h), BackColor = Theme.Panel, ForeColor = Theme.Cream, Font = new Font("Segoe UI", 10f) };
-        return f;
     }
 
     private Button Btn(Form f, string text, Color back, int x, int y, int w)
